@@ -195,7 +195,7 @@ public partial class MainWindow : Window
                     }
                     raw ??= EscPos.Build(o);
                     if (!EscPos.RawPrint(_cfg.Printer, raw))
-                        Dispatcher.Invoke(() => _tray?.ShowBalloonTip(4000));
+                        Dispatcher.Invoke(() => _tray?.ShowBalloonTip(4000, "Bon nicht gedruckt", "Der Bon konnte nicht an den Bondrucker gesendet werden.", System.Windows.Forms.ToolTipIcon.Warning));
                 }
                 catch { }
             }
