@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.Json;
 using Xunit;
 
 namespace BestellCenter.Tests;
@@ -39,45 +40,26 @@ public class ConfigTests
     [Fact]
     public void Save_dann_Load_gibt_jedes_Feld_zurueck()
     {
-        new Config
+        var gespeichert = new Config
         {
             Url = "pizza.example.ch", SilentPrint = false, Printer = "Bondrucker Küche", UpdateUrl = "https://cdn.example.ch/bc.json",
             AutoUpdate = false, Autostart = true, EscPos = false, BonStil = "text", PapierMm = 58,
-        }.Save();
+        };
+        gespeichert.Save();
 
         Assert.True(File.Exists(Path.Combine(Config.Dir, "config.json")));
-        var c = Config.Load();
-        Assert.Equal("pizza.example.ch", c.Url);
-        Assert.False(c.SilentPrint);
-        Assert.Equal("Bondrucker Küche", c.Printer);
-        Assert.Equal("https://cdn.example.ch/bc.json", c.UpdateUrl);
-        Assert.False(c.AutoUpdate);
-        Assert.True(c.Autostart);
-        Assert.False(c.EscPos);
-        Assert.Equal("text", c.BonStil);
-        Assert.Equal(58, c.PapierMm);
+        Assert.Equal(Felder(gespeichert), Felder(Config.Load()));
     }
 
     [Fact]
     public void Fehlende_oder_kaputte_config_json_gibt_die_Vorgaben()
     {
-        AssertVorgaben(Config.Load());
+        Assert.Equal(Felder(new Config()), Felder(Config.Load()));
 
         Directory.CreateDirectory(Config.Dir);
         File.WriteAllText(Path.Combine(Config.Dir, "config.json"), "{ \"Url\": \"pizza.example.ch\", ");
-        AssertVorgaben(Config.Load());
+        Assert.Equal(Felder(new Config()), Felder(Config.Load()));
     }
 
-    private static void AssertVorgaben(Config c)
-    {
-        Assert.Equal("", c.Url);
-        Assert.True(c.SilentPrint);
-        Assert.Equal("", c.Printer);
-        Assert.Equal("", c.UpdateUrl);
-        Assert.True(c.AutoUpdate);
-        Assert.False(c.Autostart);
-        Assert.True(c.EscPos);
-        Assert.Equal("modern", c.BonStil);
-        Assert.Equal(80, c.PapierMm);
-    }
+    private static string Felder(Config c) => JsonSerializer.Serialize(c);
 }
