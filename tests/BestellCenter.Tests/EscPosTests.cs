@@ -86,13 +86,7 @@ public class EscPosTests
         Assert.Contains("2x Pizza Quattro Stagioni mit extra" + new string(' ', 4) + "CHF 38.00\n", txt);
         Assert.Contains("   scharfer Salami\n", txt);
         var store = new byte[] { 0x1D, 0x28, 0x6B, (byte)(url.Length + 3), 0, 0x31, 0x50, 0x30 }.Concat(Encoding.ASCII.GetBytes(url)).ToArray();
-        Assert.True(Finde(b, store) > 0);
-    }
-
-    internal static int Finde(byte[] b, byte[] muster, int ab = 0)
-    {
-        for (var i = ab; i <= b.Length - muster.Length; i++)
-            if (b.AsSpan(i, muster.Length).SequenceEqual(muster)) return i;
-        return -1;
+        // CP850 hat ein Zeichen je Byte: die Bytefolge steht so auch im Text.
+        Assert.Contains(Cp850.GetString(store), txt);
     }
 }
