@@ -47,6 +47,8 @@ public static class Updater
         if (!cfg.AutoUpdate) return;
         var manifestUrl = cfg.UpdateManifestUrl();
         if (manifestUrl == "") return;
+        // Nur über https: über http könnte ein Dritter Manifest und EXE unterschieben.
+        if (!manifestUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return;
 
         Manifest? man;
         try
@@ -68,6 +70,7 @@ public static class Updater
                 man.url = new Uri(new Uri(manifestUrl), man.url!).ToString();
         }
         catch { return; }
+        if (!man.url!.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return;
 
         var exePath = Environment.ProcessPath!;
         var dir = Path.GetDirectoryName(exePath)!;
@@ -136,6 +139,9 @@ public static class Updater
         catch
         {
             try { string nn = Path.Combine(dir, "BestellCenter.new.exe"); if (File.Exists(nn)) File.Delete(nn); }
+            catch { }
+            // Schlug der zweite Tausch fehl, die alte EXE an ihren Platz zurück
+            try { string oo = Path.Combine(dir, "BestellCenter.old.exe"); if (!File.Exists(exePath) && File.Exists(oo)) File.Move(oo, exePath); }
             catch { }
         }
     }

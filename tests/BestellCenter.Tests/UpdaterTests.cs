@@ -4,43 +4,67 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Xunit;
 
 namespace BestellCenter.Tests;
 
-// Selbst-Aktualisierung: ein HttpListener auf 127.0.0.1 steht für die Bestellseite.
+// Selbst-Aktualisierung: Kestrel auf 127.0.0.1 steht für die Bestellseite, über https mit einem
+// Zertifikat, dem der Test selbst vertraut (CurrentUser\Root), und zum Vergleich über http.
 // Unter dotnet test ist Environment.ProcessPath der dotnet-Host: nie einen Körper ausliefern,
 // der die MZ- und 1-MB-Prüfung besteht, sonst würde der Host ersetzt.
-public sealed class UpdaterTests : IDisposable
+public sealed class UpdaterTests : IAsyncLifetime
 {
-    private readonly HttpListener _seite = new();
     private readonly ConcurrentQueue<string> _anfragen = new();
+    private readonly int _httpsPort = FreierPort(), _httpPort = FreierPort();
     private readonly string _adresse;
     private string _manifest = "";
+    private WebApplication? _seite;
+    private X509Certificate2? _zertifikat;
 
-    public UpdaterTests()
+    public UpdaterTests() => _adresse = "https://127.0.0.1:" + _httpsPort;
+
+    public async Task InitializeAsync()
     {
-        _adresse = "http://127.0.0.1:" + FreierPort();
-        _seite.Prefixes.Add(_adresse + "/");
-        _seite.Start();
-        _ = Task.Run(async () =>
+        using var rsa = RSA.Create(2048);
+        var anfrage = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var san = new SubjectAlternativeNameBuilder();
+        san.AddIpAddress(IPAddress.Loopback);
+        anfrage.CertificateExtensions.Add(san.Build());
+        _zertifikat = anfrage.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
         {
-            while (_seite.IsListening)
-            {
-                HttpListenerContext k;
-                try { k = await _seite.GetContextAsync(); } catch { return; }
-                var pfad = k.Request.Url!.AbsolutePath;
-                _anfragen.Enqueue(pfad);
-                var body = Encoding.UTF8.GetBytes(pfad == "/app/bestellcenter.json" ? _manifest : "keine exe");
-                k.Response.OutputStream.Write(body);
-                k.Response.Close();
-            }
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(X509CertificateLoader.LoadCertificate(_zertifikat.RawData));
+        }
+
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.ConfigureKestrel(k =>
+        {
+            k.Listen(IPAddress.Loopback, _httpsPort, l => l.UseHttps(_zertifikat));
+            k.Listen(IPAddress.Loopback, _httpPort);
         });
+        _seite = builder.Build();
+        _seite.Run(async k =>
+        {
+            _anfragen.Enqueue(k.Request.Path);
+            await k.Response.WriteAsync(k.Request.Path == "/app/bestellcenter.json" ? _manifest : "keine exe");
+        });
+        await _seite.StartAsync();
     }
 
-    public void Dispose() => _seite.Close();
+    public async Task DisposeAsync()
+    {
+        await _seite!.DisposeAsync();
+        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Remove(_zertifikat!);
+    }
 
     private static int FreierPort()
     {
@@ -74,7 +98,21 @@ public sealed class UpdaterTests : IDisposable
         await Updater.CheckAndApply(new Config { Url = _adresse, AutoUpdate = false });
         Assert.Empty(_anfragen);
 
-        await Updater.CheckAndApply(new Config { Url = "http://127.0.0.1:" + FreierPort() });
+        await Updater.CheckAndApply(new Config { Url = "https://127.0.0.1:" + FreierPort() });
+    }
+
+    [Fact]
+    public async Task Ueber_http_weder_Manifest_noch_EXE_laden()
+    {
+        _manifest = """{ "version": "99.0.0", "url": "dl/BestellCenter.exe" }""";
+        await Updater.CheckAndApply(new Config { Url = "http://127.0.0.1:" + _httpPort });
+        Assert.Empty(_anfragen);
+
+        _manifest = $$"""{ "version": "99.0.0", "url": "http://127.0.0.1:{{_httpPort}}/app/dl/BestellCenter.exe" }""";
+        var meldungen = new List<string>();
+        await Updater.CheckAndApply(new Config { Url = _adresse }, meldungen.Add);
+        Assert.Equal(new[] { "/app/bestellcenter.json" }, _anfragen);
+        Assert.Empty(meldungen);
     }
 
     [Fact]
