@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using System.Runtime.Versioning;
 using System.Threading;
 
 namespace BestellCenter
@@ -17,12 +16,12 @@ namespace BestellCenter
         private static bool EinzigeInstanz()
         {
             _schloss = new Mutex(false, SchlossName);
-            bool ersteResults;
+            bool ersteInstanz;
             // An abandoned mutex still gives ownership, so a crashed earlier instance does not
             // block the next start.
-            try { ersteResults = _schloss.WaitOne(0); }
-            catch (AbandonedMutexException) { ersteResults = true; }
-            if (ersteResults) return true;
+            try { ersteInstanz = _schloss.WaitOne(0); }
+            catch (AbandonedMutexException) { ersteInstanz = true; }
+            if (ersteInstanz) return true;
 
             // Schon einer läuft → ihn nach vorn holen lassen und dann gehen.
             try
@@ -37,9 +36,9 @@ namespace BestellCenter
             catch { }
             // Waits up to 8 s in case the running instance is closing; only then does this start
             // continue as the single instance.
-            try { ersteResults = _schloss.WaitOne(TimeSpan.FromSeconds(8)); }
-            catch (AbandonedMutexException) { ersteResults = true; }
-            return ersteResults;
+            try { ersteInstanz = _schloss.WaitOne(TimeSpan.FromSeconds(8)); }
+            catch (AbandonedMutexException) { ersteInstanz = true; }
+            return ersteInstanz;
         }
 
         protected override async void OnStartup(StartupEventArgs e)
@@ -89,7 +88,7 @@ namespace BestellCenter
                     Dispatcher.Invoke(() =>
                     {
                         if (splash == null) { splash = new UpdateWindow(); splash.Show(); }
-                        splash!.SetStatus(msg);
+                        splash.SetStatus(msg);
                     }));
             }
             catch { /* sicherheitshalber weiter mit der alten Version */ }
