@@ -89,7 +89,7 @@ public static class BonBild
         if (mm < 80) sk *= 0.78f;       // 58mm-Papier (384px): bleibt lesbar
         var res = new Ergebnis();
 
-        // Non-object entries are dropped here, so the neighbour checks through Bc skip over them.
+        // Non-object entries are dropped here, so the neighbour checks through Typ skip over them.
         var L = linesEl.EnumerateArray().Where(z => z.ValueKind == JsonValueKind.Object).ToList();
 
         // Only JSON true or the number 1 counts as set. The string "1" does not.
@@ -108,7 +108,7 @@ public static class BonBild
             return outp;
         }
         // Out-of-range indices give "", so an entry at either end has an empty neighbour.
-        string Bc(int i) => i < 0 || i >= L.Count ? "" : Az(L[i], "t");
+        string Typ(int i) => i < 0 || i >= L.Count ? "" : Feld(L[i], "t");
 
         // Schriften je Pixelhoehe/Fett (sk = Stil x Fontgroesse-Faktor)
         var fonts = new Dictionary<string, Font>();
@@ -128,7 +128,7 @@ public static class BonBild
             return f;
         }
         int LH(Font f) => (int)Math.Ceiling(f.GetHeight(b.G) * 1.02f);
-        float W2(string s, Font f) => s.Length == 0 ? 0f : b.G.MeasureString(s, f, new PointF(0, 0), fmt).Width;
+        float Breite(string s, Font f) => s.Length == 0 ? 0f : b.G.MeasureString(s, f, new PointF(0, 0), fmt).Width;
         void Umbruch(int bedarf)
         {
             // Starts a new sheet when the block would come within 8px of the canvas bottom. Blocks
@@ -146,16 +146,16 @@ public static class BonBild
                 var w = wort;
                 // A word wider than maxW is cut into the longest prefixes that fit. A single
                 // character is never split.
-                while (W2(w, f) > maxW && w.Length > 1)
+                while (Breite(w, f) > maxW && w.Length > 1)
                 {
                     int n = w.Length - 1;
-                    while (n > 1 && W2(w.Substring(0, n), f) > maxW) n--;
+                    while (n > 1 && Breite(w.Substring(0, n), f) > maxW) n--;
                     if (cur != "") { lines.Add(cur); cur = ""; }
                     lines.Add(w.Substring(0, n));
                     w = w.Substring(n);
                 }
                 string t = cur == "" ? w : cur + " " + w;
-                if (W2(t, f) <= maxW) cur = t; else { lines.Add(cur); cur = w; }
+                if (Breite(t, f) <= maxW) cur = t; else { lines.Add(cur); cur = w; }
             }
             // Always returns at least one line, so empty text still advances one line height.
             if (cur != "" || lines.Count == 0) lines.Add(cur);
@@ -170,7 +170,7 @@ public static class BonBild
             {
                 Umbruch(LH(f));
                 // align 0 is left, 1 is centred, and 2 is right-aligned within x0..x1.
-                float x = align == 2 ? (float)(x1 - W2(zl, f)) : align == 1 ? x0 + (x1 - x0 - W2(zl, f)) / 2f : (float)x0;
+                float x = align == 2 ? (float)(x1 - Breite(zl, f)) : align == 1 ? x0 + (x1 - x0 - Breite(zl, f)) / 2f : (float)x0;
                 b.G.DrawString(zl, f, br ?? Brushes.Black, x, b.Y, fmt);
                 b.Y += LH(f);
             }
@@ -178,7 +178,7 @@ public static class BonBild
         // Zweispaltige Zeile (Label links, Wert rechts) mit optionalem Einzug
         void Zweispaltig(string l, string r, Font fl, Font fr, int einzug)
         {
-            float rw = W2(r, fr);
+            float rw = Breite(r, fr);
             // The label column ends 14px before the right-hand value.
             int x0 = b.M + einzug, x1 = W - b.M - (r == "" ? 0 : (int)Math.Ceiling(rw) + 14);
             var li = Wrap(l, fl, x1 - x0);
@@ -216,7 +216,7 @@ public static class BonBild
             int yy = y + rand + innen - 2;
             foreach (var (s, f, al) in zl)
             {
-                float x = al == 1 ? x0 + (x1 - x0 - W2(s, f)) / 2f : x0;
+                float x = al == 1 ? x0 + (x1 - x0 - Breite(s, f)) / 2f : x0;
                 b.G.DrawString(s, f, Brushes.Black, x, yy, fmt);
                 yy += LH(f);
             }
@@ -230,12 +230,11 @@ public static class BonBild
             Umbruch(h + 12);
             b.Y += 4;
             b.G.FillRectangle(Brushes.Black, b.M, b.Y, W - 2 * b.M, h);
-            float x = W2(s, f);
-            b.G.DrawString(s, f, Brushes.White, (W - x) / 2f, b.Y + 6, fmt);
+            b.G.DrawString(s, f, Brushes.White, (W - Breite(s, f)) / 2f, b.Y + 6, fmt);
             b.Y += h + 8;
         }
         // Trennlinie
-        void Gebueh(int dicke, int luft = 8)
+        void Trennlinie(int dicke, int luft = 8)
         {
             Umbruch(dicke + 2 * luft);
             b.Y += luft;
@@ -246,32 +245,32 @@ public static class BonBild
         for (int i = 0; i < L.Count; i++)
         {
             var d = L[i];
-            var t = Az(d, "t"); var s = Az(d, "s"); var r = Az(d, "r");
+            var t = Feld(d, "t"); var s = Feld(d, "s"); var r = Feld(d, "r");
             switch (t)
             {
                 case "h1":
                     float s1 = 48;
-                    while (s1 > 30 && W2(s, F(s1, true)) > W - 2 * b.M) s1 -= 2;
+                    while (s1 > 30 && Breite(s, F(s1, true)) > W - 2 * b.M) s1 -= 2;
                     TextBlock(s, F(s1, true), 1); b.Y += 2;
                     break;
                 case "sep":
-                    string nx = Bc(i + 1), vx = Bc(i - 1);
+                    string nx = Typ(i + 1), vx = Typ(i - 1);
                     // No separator is drawn directly before a total, before another separator, or
                     // at the end.
                     if (nx == "tot" || nx == "sep" || nx == "") break;
                     // The first separator drawn is the thick header line. A separator between
                     // items and options is thin. All others are medium.
-                    if (!kopf) { kopf = true; Gebueh(3, 8); break; }
-                    else if (nx == "item" && (vx == "item" || vx == "opt")) Gebueh(1, 7);
-                    else Gebueh(2, 9);
+                    if (!kopf) { kopf = true; Trennlinie(3, 8); break; }
+                    else if (nx == "item" && (vx == "item" || vx == "opt")) Trennlinie(1, 7);
+                    else Trennlinie(2, 9);
                     break;
                 case "c":
                     if (Flag(d, "nr"))
                     {
                         // Prints the number and the following date line on one row and consumes
                         // that date line.
-                        if (Bc(i + 1) == "c" && Flag(L[i + 1], "dt"))   // Nummer li, Datum re
-                        { Zweispaltig(s, Az(L[i + 1], "s"), F(27, true), F(25, false), 0); i++; break; }
+                        if (Typ(i + 1) == "c" && Flag(L[i + 1], "dt"))   // Nummer li, Datum re
+                        { Zweispaltig(s, Feld(L[i + 1], "s"), F(27, true), F(25, false), 0); i++; break; }
                         TextBlock(s, F(27, true), 1);
                     }
                     else if (Flag(d, "foot")) { b.Y += 10; TextBlock(s, F(23), 1); }
@@ -319,7 +318,7 @@ public static class BonBild
                 case "item":
                     b.Y += 2;
                     // Trim removes the leading space when q is missing.
-                    Zweispaltig((Az(d, "q") + " " + s).Trim(), r, F(28, true), F(28, true), 0);
+                    Zweispaltig((Feld(d, "q") + " " + s).Trim(), r, F(28, true), F(28, true), 0);
                     b.Y += 2;
                     break;
                 case "opt":
@@ -329,7 +328,7 @@ public static class BonBild
                     Zweispaltig(s, r, F(25), F(25), 0);
                     break;
                 case "tot":
-                    Gebueh(4, 8);
+                    Trennlinie(4, 8);
                     string lt = s, rt = r;
                     // Moves the currency into the label. For example, "Total" with "CHF 12.50"
                     // becomes "Total CHF" and "12.50".
@@ -419,7 +418,7 @@ public static class BonBild
         ms.Write(new byte[] { 0x0A, 0x1B, 0x61, 0 });
     }
 
-    internal static string Az(JsonElement z, string k)
+    internal static string Feld(JsonElement z, string k)
     {
         if (!z.TryGetProperty(k, out var v)) return "";
         if (v.ValueKind == JsonValueKind.String) return v.GetString() ?? "";
