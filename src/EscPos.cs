@@ -98,7 +98,7 @@ public static class EscPos
 
         var mode = o.TryGetProperty("mode", out var md) ? md.GetString() : "";
         var modeLabel = mode == "lieferung" ? "LIEFERUNG" : "ABHOLUNG";
-        W(Bold(true)); Line(modeLabel == "LIEFERUNG" ? "LIEFERUNG" : "ABHOLUNG"); W(Bold(false)); W(Size(0));
+        W(Bold(true)); Line(modeLabel); W(Bold(false)); W(Size(0));
 
         // ToString accepts the order number as either a JSON number or a string.
         var no = o.TryGetProperty("no", out var nEl) ? nEl.ToString() : "";
@@ -230,7 +230,7 @@ public static class EscPos
         {
             W(Align((byte)align));
             // stufe: 0 normal · 1 doppelt hoch · 2 doppelt breit+hoch
-            W(Size(stufe >= 2 ? (byte)(0x11) : (stufe == 1 ? (byte)0x01 : baseSize)));
+            W(Size(stufe >= 2 ? (byte)0x11 : (stufe == 1 ? (byte)0x01 : baseSize)));
             if (fett) W(Bold(true));
             T(l); T("\n");
             if (fett) W(Bold(false));
