@@ -263,8 +263,7 @@ public partial class MainWindow : Window
                 var settings = PrintWeb.CoreWebView2.Environment.CreatePrintSettings();
                 settings.ShouldPrintBackgrounds = true;
                 settings.ShouldPrintHeaderAndFooter = false;
-                var blatt = BlattFormat(_printHtml);
-                if (blatt is { } f)
+                if (BlattFormat(_printHtml) is { } f)
                 {
                     settings.PageWidth = f.W; settings.PageHeight = f.H;
                     settings.MarginTop = f.Mt; settings.MarginBottom = f.Mt;
