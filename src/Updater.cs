@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using System.Windows;
 
 namespace BestellCenter;
 
@@ -72,8 +71,8 @@ public static class Updater
         catch { return; }
         if (!man.url!.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return;
 
-        var exePath = Environment.ProcessPath!;
-        var dir = Path.GetDirectoryName(exePath)!;
+        var exePath = Environment.ProcessPath;
+        var dir = Path.GetDirectoryName(exePath);
         if (exePath == null || dir == null) return;
 
         // Schreibrechte prüfen – am Arbeitsplatz liegt die EXE oft in
@@ -138,10 +137,10 @@ public static class Updater
         }
         catch
         {
-            try { string nn = Path.Combine(dir, "BestellCenter.new.exe"); if (File.Exists(nn)) File.Delete(nn); }
+            try { string newExe = Path.Combine(dir, "BestellCenter.new.exe"); if (File.Exists(newExe)) File.Delete(newExe); }
             catch { }
             // Schlug der zweite Tausch fehl, die alte EXE an ihren Platz zurück
-            try { string oo = Path.Combine(dir, "BestellCenter.old.exe"); if (!File.Exists(exePath) && File.Exists(oo)) File.Move(oo, exePath); }
+            try { string oldExe = Path.Combine(dir, "BestellCenter.old.exe"); if (!File.Exists(exePath) && File.Exists(oldExe)) File.Move(oldExe, exePath); }
             catch { }
         }
     }
