@@ -79,6 +79,8 @@ public static class Updater
         // Programme/… (kein Schreibrecht). Dann kein Selbst-Update versuchen.
         if (!Writable(dir)) return;
 
+        var newExe = Path.Combine(dir, "BestellCenter.new.exe");
+        var oldExe = Path.Combine(dir, "BestellCenter.old.exe");
         try
         {
             status?.Invoke("Aktualisierung auf " + man.version + " wird geladen…");
@@ -107,9 +109,6 @@ public static class Updater
             // Prüfen, dass es eine echte EXE ist (mind. 1 MB, MZ-Kennung)
             if (bytes.Length < 1_000_000 || bytes[0] != 0x4D || bytes[1] != 0x5A) return;
 
-            var newExe = Path.Combine(dir, "BestellCenter.new.exe");
-            var oldExe = Path.Combine(dir, "BestellCenter.old.exe");
-
             await File.WriteAllBytesAsync(newExe, bytes);
 
             // Prüfen, dass die neue Datei wirklich neuer ist,
@@ -137,10 +136,10 @@ public static class Updater
         }
         catch
         {
-            try { string newExe = Path.Combine(dir, "BestellCenter.new.exe"); if (File.Exists(newExe)) File.Delete(newExe); }
+            try { if (File.Exists(newExe)) File.Delete(newExe); }
             catch { }
             // Schlug der zweite Tausch fehl, die alte EXE an ihren Platz zurück
-            try { string oldExe = Path.Combine(dir, "BestellCenter.old.exe"); if (!File.Exists(exePath) && File.Exists(oldExe)) File.Move(oldExe, exePath); }
+            try { if (!File.Exists(exePath) && File.Exists(oldExe)) File.Move(oldExe, exePath); }
             catch { }
         }
     }
